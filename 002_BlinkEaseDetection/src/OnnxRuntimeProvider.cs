@@ -1,0 +1,7 @@
+namespace BlinkEase.Detection
+{
+    /// <summary>
+    /// Hardware provider on which ONNX Runtime inference runs.
+    /// </summary>
+    public enum OnnxRuntimeProvider { CPU, DirectML, CoreML }
+}

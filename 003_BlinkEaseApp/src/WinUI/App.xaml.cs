@@ -1,0 +1,27 @@
+using Microsoft.UI.Xaml;
+
+// To learn more about WinUI, the WinUI project structure,
+// and more about our project templates, see: http://aka.ms/winui-project-info.
+
+namespace BlinkEase.App.WinUI;
+
+/// <summary>
+/// Provides application-specific behavior to supplement the default Application class.
+/// </summary>
+public partial class App : MauiWinUIApplication
+{
+	/// <summary>
+	/// Initializes the singleton application object.  This is the first line of authored code
+	/// executed, and as such is the logical equivalent of main() or WinMain().
+	/// </summary>
+	public App()
+	{
+		// This loads the XAML-declared resources before MAUI starts.
+		this.InitializeComponent();
+	}
+
+	/// <summary>
+	/// The MAUI app, with its services, is built by the shared MauiProgram.
+	/// </summary>
+	protected override MauiApp CreateMauiApp() => MauiProgram.CreateMauiApp();
+}
