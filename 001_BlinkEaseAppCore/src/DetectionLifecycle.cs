@@ -50,7 +50,7 @@ namespace BlinkEase.App.Core
         {
             if (_preferences.ForceUseCPU)
             {
-                return OnnxRuntimeProvider.Cpu;
+                return OnnxRuntimeProvider.CPU;
             }
             Logger.Information("Resolving Runtime Provider for {OS} ({arch})", $"{RuntimeInformation.OSDescription}", RuntimeInformation.OSArchitecture);
             if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows) && RuntimeInformation.OSArchitecture == Architecture.X64)
@@ -61,7 +61,7 @@ namespace BlinkEase.App.Core
             {
                 return OnnxRuntimeProvider.CoreML;
             }
-            return OnnxRuntimeProvider.Cpu;
+            return OnnxRuntimeProvider.CPU;
         }
 
         /// <summary>
