@@ -29,7 +29,7 @@ public static class MauiProgram
         AppDomain.CurrentDomain.UnhandledException += (sender, args) =>
         {
             var exception = new Exception("Unhandled Exception Occurred", args.ExceptionObject as Exception);
-            logger.Error(exception);
+            logger.Error(exception, "Unhandled exception occurred.");
         };
 
         // Subscribe to the TaskScheduler.UnobservedTaskException event
@@ -77,14 +77,14 @@ public static class MauiProgram
         builder.Services.AddTransient<INotificationManagerService, NotificationManagerService>();
         builder.Services.AddSingleton<DetectionLifecycle>();
 
-        // Loading runs off the startup path, so the app can build and show before preferences are
-        // read; migration must finish before pruning touches the session store. Any failure is
-        // only logged.
+        // Loading runs off the startup path; migration must finish before pruning touches the
+        // session store. Any failure is only logged.
+        var preferencesLoad = Task.Run(preferences.LoadFromFile);
         _ = Task.Run(async () =>
         {
             try
             {
-                await preferences.LoadFromFile();
+                await preferencesLoad;
                 await SessionPersistenceMethods.MigrateDatabase();
                 await SessionPersistenceMethods.PruneSessionSummaries();
             }
@@ -94,6 +94,9 @@ public static class MauiProgram
             }
         });
 
+        // MainPageViewModel reads AutoTrackOnStart when it is built, so the app waits for the
+        // preferences (a failed load is logged above).
+        ((IAsyncResult)preferencesLoad).AsyncWaitHandle.WaitOne();
         return builder.Build();
     }
 }

@@ -2,7 +2,6 @@ namespace BlinkEase.App.Components;
 
 using BlinkEase.App.Components.ViewModels;
 
-using CommunityToolkit.Maui.Core.Extensions;
 
 using Syncfusion.Maui.Toolkit.Charts;
 

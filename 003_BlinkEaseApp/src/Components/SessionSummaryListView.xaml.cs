@@ -1,6 +1,5 @@
 using System.Runtime.CompilerServices;
 using BlinkEase.App.Components.ViewModels;
-using CommunityToolkit.Maui.Converters;
 using Microsoft.Maui.Controls.Shapes;
 
 namespace BlinkEase.App.Components;

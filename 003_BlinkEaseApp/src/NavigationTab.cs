@@ -1,0 +1,9 @@
+namespace BlinkEase.App;
+
+public enum NavigationTab
+{
+    Home,
+    Reports,
+    History,
+    Settings,
+}
