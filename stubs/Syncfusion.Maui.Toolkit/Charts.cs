@@ -59,10 +59,10 @@ namespace Syncfusion.Maui.Toolkit.Charts
         public Layout? ItemsLayout { get; set; }
     }
 
-    public class ChartLegendLabelStyle : BindableObject
+    public abstract class ChartLabelStyle : BindableObject
     {
         public static readonly BindableProperty TextColorProperty =
-            BindableProperty.Create(nameof(TextColor), typeof(Color), typeof(ChartLegendLabelStyle));
+            BindableProperty.Create(nameof(TextColor), typeof(Color), typeof(ChartLabelStyle));
 
         public Color TextColor
         {
@@ -71,16 +71,12 @@ namespace Syncfusion.Maui.Toolkit.Charts
         }
     }
 
-    public class ChartAxisLabelStyle : BindableObject
+    public class ChartLegendLabelStyle : ChartLabelStyle
     {
-        public static readonly BindableProperty TextColorProperty =
-            BindableProperty.Create(nameof(TextColor), typeof(Color), typeof(ChartAxisLabelStyle));
+    }
 
-        public Color TextColor
-        {
-            get => (Color)GetValue(TextColorProperty);
-            set => SetValue(TextColorProperty, value);
-        }
+    public class ChartAxisLabelStyle : ChartLabelStyle
+    {
     }
 
     public class ChartLineStyle : BindableObject
