@@ -3,7 +3,6 @@
 //   tap TEXT   taps the first visible, enabled control whose shown text is TEXT, then prints again
 //   (empty)    prints again
 //   quit       closes the window and the program (so does the end of input)
-using System.Collections;
 using System.Reflection;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
@@ -161,7 +160,7 @@ namespace Microsoft.Maui
 
         static IEnumerable<Element> Children(Element element) => element switch
         {
-            Page page when page is ContentPage contentPage => [contentPage.Content],
+            ContentPage contentPage => [contentPage.Content],
             ContentView contentView => [contentView.Content],
             Border border => [border.Content],
             ScrollView scrollView => [scrollView.Content],
