@@ -19,12 +19,13 @@ public static class AppHost
 {
     static readonly BlockingCollection<string> Input = [];
     static readonly StringWriter Output = new();
+    static readonly TextWriter Writer = TextWriter.Synchronized(Output);
     static readonly Lazy<string> Launched = new(Launch);
 
     public static string AppData { get; private set; } = "";
     public static string Camera { get; private set; } = "";
     public static string LaunchScreen => Launched.Value;
-    public static string Printed => Output.ToString();
+    public static string Printed { get { lock (Writer) return Output.ToString(); } }
 
     static string Launch()
     {
@@ -32,7 +33,7 @@ public static class AppHost
         AppData = NewAppData();
         Environment.SetEnvironmentVariable("BLINKEASE_APPDATA", AppData);
         Console.SetIn(new InputReader());
-        Console.SetOut(TextWriter.Synchronized(Output));
+        Console.SetOut(Writer);
         new Thread(() => Microsoft.UI.Xaml.Application.Start(_ => new BlinkEase.App.WinUI.App())) { IsBackground = true }.Start();
         Assert.True(WaitUntil(() => Printed.Contains("Start Tracking")));
         return Printed;

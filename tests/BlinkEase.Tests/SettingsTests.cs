@@ -54,9 +54,9 @@ public class SettingsTests
         _viewModel.SaveButton.OnTapped!.Execute(null);
 
         const string saved = "Desk Camera 10 12 00:30:00 0.25 False True False";
-        Assert.True(AppHost.WaitUntil(() => File.Exists(Path.Combine(UserPreferences.AppDataPath, "preferences.json"))));
+        Assert.True(AppHost.WaitUntil(() => _viewModel.SaveButton.Disabled));
         Assert.Equal(saved, Fields(_preferences));
-        Assert.True(AppHost.WaitUntil(() => Fields(new UserPreferences().LoadFromFile().Result) == saved));
+        Assert.Equal(saved, Fields(await new UserPreferences().LoadFromFile()));
     }
 
     [Fact]
