@@ -106,6 +106,9 @@ namespace Windows.Media.Capture.Frames
         static readonly string[] ImageExtensions = [".png", ".jpg", ".jpeg", ".bmp"];
         static readonly TimeSpan FrameInterval = TimeSpan.FromSeconds(1 / 30.0);
 
+        readonly string[] _images = Directory.Exists(folder)
+            ? [.. Directory.GetFiles(folder).Where(file => ImageExtensions.Contains(Path.GetExtension(file).ToLowerInvariant())).Order()]
+            : [];
         long _frameIndex;
         CancellationTokenSource? _running;
 
@@ -141,21 +144,18 @@ namespace Windows.Media.Capture.Frames
 
         public MediaFrameReference TryAcquireLatestFrame()
         {
-            var images = Directory.Exists(folder)
-                ? Directory.GetFiles(folder).Where(file => ImageExtensions.Contains(Path.GetExtension(file).ToLowerInvariant())).Order().ToArray()
-                : [];
-            if (images.Length == 0)
+            if (_images.Length == 0)
             {
                 return new MediaFrameReference(null);
             }
             try
             {
-                var image = images[Interlocked.Read(ref _frameIndex) % images.Length];
+                var image = _images[Interlocked.Read(ref _frameIndex) % _images.Length];
                 return new MediaFrameReference(new VideoMediaFrame(SoftwareBitmap.Load(File.ReadAllBytes(image), size)));
             }
             catch (IOException)
             {
-                // The folder went away while it was read.
+                // The folder or the image went away.
                 return new MediaFrameReference(null);
             }
         }
