@@ -27,9 +27,6 @@ namespace Microsoft.UI.Xaml
     {
         internal static UIThreadDispatcher Dispatcher { get; } = new();
 
-        /// <summary>
-        /// Runs the UI thread on the calling thread until the window closes.
-        /// </summary>
         static Application? _current;
 
         protected Application()
@@ -37,6 +34,9 @@ namespace Microsoft.UI.Xaml
             _current = this;
         }
 
+        /// <summary>
+        /// Runs the UI thread on the calling thread until the window closes.
+        /// </summary>
         public static void Start(ApplicationInitializationCallback callback)
         {
             Dispatcher.Dispatch(() =>
