@@ -18,6 +18,7 @@ namespace BlinkEase.Detection
         
         bool _busy = false;
         private bool disposedValue;
+        private readonly Lock _lock = new();
 
                 private SessionSummary _summary;
 
@@ -63,60 +64,66 @@ namespace BlinkEase.Detection
         /// </summary>
         public void AddFrame(Frame frame)
         {
-            _frames.Add(frame);
-            EndTime = EndTime < frame.Timestamp ? frame.Timestamp : EndTime;
+            lock (_lock)
+            {
+                _frames.Add(frame);
+                EndTime = EndTime < frame.Timestamp ? frame.Timestamp : EndTime;
 
-            // Every frame merges in a summary that carries only the time range, so EndTime
-            // advances even while frames are still buffered.
-            _summary += new SessionSummary()
-            {
-                Id = SessionId,
-                StartTime = StartTime,
-                EndTime = EndTime
-            };
-            // A fractional frame rate rounds up in effect: at 24.5 frames per second, 25 frames
-            // are needed.
-            if (_busy || _frames.Count < FramesPerSecond)
-            {
-                return;
+                // Every frame merges in a summary that carries only the time range, so EndTime
+                // advances even while frames are still buffered.
+                _summary += new SessionSummary()
+                {
+                    Id = SessionId,
+                    StartTime = StartTime,
+                    EndTime = EndTime
+                };
+                // A fractional frame rate rounds up in effect: at 24.5 frames per second, 25 frames
+                // are needed.
+                if (_busy || _frames.Count < FramesPerSecond)
+                {
+                    return;
+                }
+
+                _busy = true;
+                EyesState[] eyesStates = _blinkDetection.PredictEyeStates(_frames);
+                _frames.Clear();
+                _eyesStates.AddRange(eyesStates);
+                _busy = false;
+                // States are grouped into blinks only when at least two exist and the last one is
+                // OPEN. That way a blink still in progress is never split across two batches.
+                if(_eyesStates.Count < 2 || _eyesStates[^1].Type != EyesStateType.OPEN)
+                {
+                    return;
+                }
+
+                // Blink minutes are counted from the session start, not from the start of this batch.
+                SessionSummary summary = _eyesStates.CountBreaksAndBlinks().ToSessionSummary(StartTime);
+                _eyesStates.Clear();
+                summary.Id = SessionId;
+                summary.EndTime = EndTime;
+                _summary += summary;
             }
-
-            _busy = true;
-            EyesState[] eyesStates = _blinkDetection.PredictEyeStates(_frames);
-            _frames.Clear();
-            _eyesStates.AddRange(eyesStates);
-            _busy = false;
-            // States are grouped into blinks only when at least two exist and the last one is
-            // OPEN. That way a blink still in progress is never split across two batches.
-            if(_eyesStates.Count < 2 || _eyesStates[^1].Type != EyesStateType.OPEN)
-            {
-                return;
-            }
-
-            // Blink minutes are counted from the session start, not from the start of this batch.
-            SessionSummary summary = _eyesStates.CountBreaksAndBlinks().ToSessionSummary(StartTime);
-            _eyesStates.Clear();
-            summary.Id = SessionId;
-            summary.EndTime = EndTime;
-            _summary += summary;
         }
 
         public SessionSummary Summary => _summary;
 
         protected virtual void Dispose(bool disposing)
         {
-            if (!disposedValue)
+            lock (_lock)
             {
-                if (disposing)
+                if (!disposedValue)
                 {
-                    _blinkDetection?.Dispose();
+                    if (disposing)
+                    {
+                        _blinkDetection?.Dispose();
+                    }
+
+                    _blinkDetection = null;
+                    _eyesStates.Clear();
+                    _frames.Clear();
+
+                    disposedValue = true;
                 }
-
-                _blinkDetection = null;
-                _eyesStates.Clear();
-                _frames.Clear();
-
-                disposedValue = true;
             }
         }
 

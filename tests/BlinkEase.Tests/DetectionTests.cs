@@ -32,6 +32,27 @@ public class DetectionTests
     }
 
     [Fact]
+    public async Task DisposeWaitsForTheBatchRunningOnAnotherThread()
+    {
+        var session = new DetectionSession();
+        session.Initialize(60, 0.2f, OnnxRuntimeProvider.CPU);
+        var start = DateTimeOffset.UtcNow;
+        var frames = SampleFrames().Select((bytes, i) => new Frame { Timestamp = start.AddMilliseconds(50 * i), Bytes = bytes }).ToArray();
+        foreach (var frame in frames[..^1])
+        {
+            session.AddFrame(frame);
+        }
+
+        // The last frame starts the one batch of all 60; its end time is merged in just before.
+        var batch = Task.Run(() => session.AddFrame(frames[^1]));
+        Assert.True(SpinWait.SpinUntil(() => session.Summary.EndTime == frames[^1].Timestamp, TimeSpan.FromSeconds(10)));
+        session.Dispose();
+
+        Assert.Equal(1u, session.Summary.BlinksCount);
+        await batch;
+    }
+
+    [Fact]
     public void OpenClosedAndNoFaceFramesGiveTheirStates()
     {
         using var noFace = new MemoryStream();
