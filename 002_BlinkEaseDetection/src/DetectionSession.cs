@@ -64,7 +64,14 @@ namespace BlinkEase.Detection
         /// </summary>
         public void AddFrame(Frame frame)
         {
-            lock (_lock)
+            // A frame that finds a batch running returns at once: it runs on a thread-pool thread,
+            // and waiting there for the batch could starve the pool that the batch itself uses.
+            if (!_lock.TryEnter())
+            {
+                return;
+            }
+
+            try
             {
                 _frames.Add(frame);
                 EndTime = EndTime < frame.Timestamp ? frame.Timestamp : EndTime;
@@ -102,6 +109,10 @@ namespace BlinkEase.Detection
                 summary.Id = SessionId;
                 summary.EndTime = EndTime;
                 _summary += summary;
+            }
+            finally
+            {
+                _lock.Exit();
             }
         }
 

@@ -46,9 +46,12 @@ public class DetectionTests
         // The last frame starts the one batch of all 60; its end time is merged in just before.
         var batch = Task.Run(() => session.AddFrame(frames[^1]));
         Assert.True(SpinWait.SpinUntil(() => session.Summary.EndTime == frames[^1].Timestamp, TimeSpan.FromSeconds(10)));
+        // A frame that arrives while the batch runs returns at once instead of waiting for it.
+        session.AddFrame(new Frame { Timestamp = start.AddSeconds(10), Bytes = frames[0].Bytes });
         session.Dispose();
 
         Assert.Equal(1u, session.Summary.BlinksCount);
+        Assert.Equal(frames[^1].Timestamp, session.Summary.EndTime);
         await batch;
     }
 
