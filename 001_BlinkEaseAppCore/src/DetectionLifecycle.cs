@@ -158,33 +158,43 @@ namespace BlinkEase.App.Core
             };
 
         /// <summary>
-        /// Async lambda assigned to an Action, so the camera service cannot await it and exceptions
-        /// thrown after the first await are not observed by the caller.
+        /// Async lambda assigned to an Action, so the camera service cannot await it; its failures
+        /// are logged here, and a restart cancelled by a stop ends quietly.
         /// </summary>
         private Action<Exception> OnException => async (Exception exception) =>
         {
-            Logger.Error(exception, "Ending the session due to exception on frame callback");
-            await StopStreamingFrames(silent: false);
-            if(_preferences.AutoTrackOnError == false)
+            try
             {
-                return;
+                Logger.Error(exception, "Ending the session due to exception on frame callback");
+                await StopStreamingFrames(silent: false);
+                if(_preferences.AutoTrackOnError == false)
+                {
+                    return;
+                }
+                // Attempt to restart streaming after a delay
+                _autoStartToken?.Cancel();
+                _autoStartToken?.Dispose();
+
+                _autoStartToken = new CancellationTokenSource();
+                // A stop cancels the token, which ends the delay before the restart.
+                var autoStartToken = _autoStartToken.Token;
+                await Task.Run(async () => 
+                {
+                    await Task.Delay(_lastAutoStartDelay, autoStartToken);
+                    await StartStreamingFrames(silent: false);
+                }, autoStartToken);
+
+                // Doubles after each failure: 1, 2, 4, 8 minutes; only StartOrStopStreamingFrames
+                // resets it.
+                _lastAutoStartDelay = _lastAutoStartDelay * 2; // Exponential backoff for retry delay
             }
-            // Attempt to restart streaming after a delay
-            _autoStartToken?.Cancel();
-            _autoStartToken?.Dispose();
-
-            _autoStartToken = new CancellationTokenSource();
-            // The token only stops the task from starting; once running, the delay and restart
-            // ignore cancellation.
-            await Task.Run(async () => 
+            catch (OperationCanceledException)
             {
-                await Task.Delay(_lastAutoStartDelay);
-                await StartStreamingFrames(silent: false);
-            }, _autoStartToken.Token);
-
-            // Doubles after each failure: 1, 2, 4, 8 minutes; only StartOrStopStreamingFrames
-            // resets it.
-            _lastAutoStartDelay = _lastAutoStartDelay * 2; // Exponential backoff for retry delay
+            }
+            catch (Exception e)
+            {
+                Logger.Error(e, "Couldn't end or restart the session after the frame callback exception");
+            }
         };
 
         /// <summary>
@@ -248,9 +258,7 @@ namespace BlinkEase.App.Core
         private void SendSessionStopReminder()
         {
             var title = "Active Session Stopped";
-            // Minutes is the component, not the total, so a delay of 64 minutes or more shows the
-            // wrong count.
-            var message = $"The session to track your blinking rate has stopped. BlinkEase will try to start a new session after {_lastAutoStartDelay.Minutes} minutes.";
+            var message = $"The session to track your blinking rate has stopped. BlinkEase will try to start a new session after {_lastAutoStartDelay.TotalMinutes} minutes.";
             _notificationService.SendNotification(title, message, "blinkease512.scale-100.png");
         }
     }

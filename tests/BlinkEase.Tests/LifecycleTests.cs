@@ -1,3 +1,4 @@
+using System.Reflection;
 using BlinkEase.App.Core;
 using BlinkEase.Detection;
 using BlinkEase.Persistence;
@@ -85,6 +86,46 @@ public class LifecycleTests
         Assert.True(AppHost.WaitUntil(() => stops > 0 && AppHost.Printed[printedBefore..].Contains("[notification] Active Session Stopped")));
         Thread.Sleep(500);
         Assert.Equal(1, starts);
+    }
+
+    [Fact]
+    public async Task AStopDuringTheRestartDelayKeepsTrackingStopped()
+    {
+        var lifecycle = AppHost.NewLifecycle(new UserPreferences());
+        // The first restart waits a minute; a few seconds keep the test short.
+        typeof(DetectionLifecycle).GetField("_lastAutoStartDelay", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(lifecycle, TimeSpan.FromSeconds(4));
+        int starts = 0, frames = 0;
+        lifecycle.OnStartStreamingFrames += () => starts++;
+        lifecycle.OnAddingFrames += _ => frames++;
+        var printedBefore = AppHost.Printed.Length;
+
+        await lifecycle.StartStreamingFrames();
+        Assert.True(AppHost.WaitUntil(() => frames > 0));
+        Directory.Delete(Environment.GetEnvironmentVariable("BLINKEASE_CAMERA")!, recursive: true);
+        Assert.True(AppHost.WaitUntil(() => AppHost.Printed[printedBefore..].Contains("[notification] Active Session Stopped")));
+        AppHost.NewCamera();
+        await lifecycle.StartStreamingFrames();
+        await lifecycle.StopStreamingFrames();
+
+        Thread.Sleep(6000);
+        Assert.Equal(2, starts);
+    }
+
+    [Fact]
+    public async Task AStoreFailureWhileEndingAfterACameraErrorIsLogged()
+    {
+        var lifecycle = AppHost.NewLifecycle(new UserPreferences { AutoTrackOnError = false });
+        var frames = 0;
+        lifecycle.OnAddingFrames += _ => frames++;
+
+        await lifecycle.StartStreamingFrames();
+        Assert.True(AppHost.WaitUntil(() => frames > 0));
+        // A store without the sessions table: the session's final update fails.
+        SessionPersistenceMethods.AppDataPath = Directory.CreateTempSubdirectory("blinkease-").FullName;
+        Directory.Delete(Environment.GetEnvironmentVariable("BLINKEASE_CAMERA")!, recursive: true);
+
+        Assert.True(AppHost.WaitUntil(() => Directory.GetFiles(Path.Combine(UserPreferences.AppDataPath, "logs"))
+            .Any(file => File.ReadAllText(file).Contains("Couldn't end or restart the session"))));
     }
 
     [Fact]
