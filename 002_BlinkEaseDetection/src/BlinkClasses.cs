@@ -83,7 +83,7 @@ namespace BlinkEase.Detection
                     : TimeSpan.FromMilliseconds(0),
                 BlinksByType = blinksByType,
                 BlinksByMinute = blinksByMinute,
-                AverageBlinksPerMinute = totalDuration.TotalMinutes > 0 
+                AverageBlinksPerMinute = (effectiveDuration - breakDuration).TotalMinutes > 0 
                     ? (ushort)(totalBlinks / (effectiveDuration - breakDuration).TotalMinutes)
                     : (ushort)0,
                 EyeRestDuration = a.EyeRestDuration + b.EyeRestDuration,

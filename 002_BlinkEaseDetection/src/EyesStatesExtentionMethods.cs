@@ -138,12 +138,12 @@ namespace BlinkEase.Detection
                     uint minute = kvp.Key;
                     int breakCount = kvp.Value;
                     // This adds up the fraction of the minute covered by breaks. A break that lies
-                    // fully before or after the minute gives a product above 0 and is skipped.
+                    // fully before or after the minute is skipped.
                     float minuteBreaking = breaks.Select(screenBreak =>
                     {
                         double breakStartMinute = (screenBreak.StartTime - startTime).TotalMinutes - minute;
                         double breakEndMinute = (screenBreak.EndTime - startTime).TotalMinutes - minute - 1;
-                        if(breakStartMinute * breakEndMinute > 0) { return 0; }
+                        if(breakStartMinute >= 1 || breakEndMinute <= -1) { return 0; }
 
                         float breakingSeconds = 1;
                         if (breakStartMinute > 0) { breakingSeconds -= (float)breakStartMinute; }

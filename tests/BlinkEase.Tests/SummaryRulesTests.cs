@@ -61,6 +61,19 @@ public class SummaryRulesTests
     }
 
     [Fact]
+    public void ABreakAcrossAMinuteBoundaryScalesBothMinutes()
+    {
+        // 0:45 to 1:15: a quarter of minute 0 and a quarter of minute 1.
+        Break[] breaks = [new() { StartTime = T.AddSeconds(45), EndTime = T.AddSeconds(75), Duration = TimeSpan.FromSeconds(30) }];
+        Blink[] blinks = [.. new[] { 10, 20, 30, 80, 90, 100 }
+            .Select(second => new Blink { StartTime = T.AddSeconds(second), Duration = TimeSpan.FromMilliseconds(200), Type = BlinkType.TYPICAL })];
+
+        var summary = (breaks, blinks).ToSessionSummary(T);
+
+        Assert.Equal(new Dictionary<uint, int> { [0] = 4, [1] = 4 }, summary.BlinksByMinute);
+    }
+
+    [Fact]
     public void AddingTwoSessionsSpansBothAndCountsTheGapAsUntracked()
     {
         var a = new SessionSummary
