@@ -151,7 +151,9 @@ public partial class MainPageViewModel : ObservableObject
     /// <summary>
     /// An explicit user theme takes precedence over the system theme.
     /// </summary>
-    static AppTheme CurrentTheme => Application.Current?.UserAppTheme ?? Application.Current?.RequestedTheme ?? AppTheme.Unspecified;
+    static AppTheme CurrentTheme => Application.Current?.UserAppTheme is AppTheme userTheme and not AppTheme.Unspecified
+        ? userTheme
+        : Application.Current?.RequestedTheme ?? AppTheme.Unspecified;
 
     private void ToggleTheme()
     {

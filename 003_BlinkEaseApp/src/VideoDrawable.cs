@@ -37,7 +37,9 @@ public class VideoDrawable(IAppLogger logger) : IDrawable
             try
             {
                 using var stream = new MemoryStream(imageBytes);
+                var previousImage = _image;
                 _image = PlatformImage.FromStream(stream);
+                previousImage?.Dispose();
                 _graphicsView?.Invalidate();
             }
             catch (Exception ex)

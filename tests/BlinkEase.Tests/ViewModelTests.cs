@@ -54,6 +54,31 @@ public class ViewModelTests
     }
 
     [Fact]
+    public void WithNoUserThemeTheStartKeepsTheSystemsDarkTheme()
+    {
+        var preferences = new UserPreferences();
+        var logger = new AppLogger();
+        var viewModel = new MainPageViewModel(AppHost.NewLifecycle(preferences), preferences, new CameraService(logger), logger);
+        var app = Application.Current!;
+        var userTheme = app.UserAppTheme;
+        // The system's theme, as the platform reports it to the app.
+        var systemTheme = typeof(Application).GetProperty(nameof(Application.PlatformAppTheme))!;
+        app.UserAppTheme = AppTheme.Unspecified;
+        systemTheme.SetValue(app, AppTheme.Dark);
+        try
+        {
+            viewModel.Initialize();
+
+            Assert.Equal((AppTheme.Unspecified, AppTheme.Dark, "sun"), (app.UserAppTheme, app.RequestedTheme, viewModel.ThemeToggleButton.IconName));
+        }
+        finally
+        {
+            systemTheme.SetValue(app, AppTheme.Unspecified);
+            app.UserAppTheme = userTheme;
+        }
+    }
+
+    [Fact]
     public async Task AnalyticsAggregateTheRangesAndPageThroughThem()
     {
         var today = DateTimeOffset.Now.Date;

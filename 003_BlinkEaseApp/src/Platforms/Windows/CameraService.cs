@@ -186,6 +186,7 @@ public class CameraService : ICameraService
 
             _frameReader.FrameArrived -= FrameReader_FrameArrived;
             _frameReader.Dispose();
+            _frameReader = null;
         }
 
         _frameCallback = null;
